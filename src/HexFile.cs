@@ -184,23 +184,23 @@ namespace Supervisor
         }
 
         /// <summary>
-        /// Returns true if any byte changed. The high byte is stored first here, the reverse of the
-        /// order Paquete reads.
+        /// Returns true if any byte changed. The low byte is stored first, in the order Paquete
+        /// reads.
         /// </summary>
         public bool SetPaquete(int direccion, List<UInt16> datos)
         {
             bool diferencias = false;
             for (int i = 0; i < TAMANO_PAQUETE; i++)
             {
-                if (contenido[(direccion + i) * 2] != datos[i]/256)
+                if (contenido[(direccion + i) * 2] != datos[i]%256)
                 {
-                    contenido[(direccion + i) * 2] = (byte)(datos[i] / 256);
+                    contenido[(direccion + i) * 2] = (byte)(datos[i] % 256);
                     diferencias = true;
                 }
                 
-                if (contenido[(direccion + i) * 2 + 1] != datos[i]%256)
+                if (contenido[(direccion + i) * 2 + 1] != datos[i]/256)
                 {
-                    contenido[(direccion + i) * 2 + 1] = (byte)(datos[i] % 256);
+                    contenido[(direccion + i) * 2 + 1] = (byte)(datos[i] / 256);
                     diferencias = true;
                 }
             }

@@ -70,5 +70,20 @@ namespace Supervisor
 
             Assert.Equal(lineas, Cargar(string.Join("\n", lineas)).Save());
         }
+
+        [Fact]
+        public void SetPaqueteGuardaEnElOrdenDePaqueteYDiceSiCambio()
+        {
+            HexFile hex = Cargar(MUESTRA);
+            List<UInt16> original = hex.Paquete(0);
+
+            Assert.False(hex.SetPaquete(0, hex.Paquete(0)));
+            Assert.Equal(original, hex.Paquete(0));
+
+            List<UInt16> cambiado = new List<UInt16>(original);
+            cambiado[5] = 0x1234;
+            Assert.True(hex.SetPaquete(0, cambiado));
+            Assert.Equal(cambiado, hex.Paquete(0));
+        }
     }
 }
