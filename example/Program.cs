@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Supervisor
@@ -35,7 +36,7 @@ namespace Supervisor
             int diferentes = 0;
             for (int direccion = 0; direccion + HexFile.TAMANO_PAQUETE <= 65536; direccion += HexFile.TAMANO_PAQUETE)
             {
-                var datos = modbus.Read(3, (ushort)direccion, HexFile.TAMANO_PAQUETE);
+                List<UInt16> datos = modbus.Read(3, (ushort)direccion, HexFile.TAMANO_PAQUETE);
                 if (datos.Count < HexFile.TAMANO_PAQUETE)
                 {
                     Console.WriteLine("Error leyendo el paquete en " + direccion);
