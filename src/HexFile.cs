@@ -81,6 +81,11 @@ namespace Supervisor
                     segmento = HexRegister(s, 9) * 16;
                     continue;
                 }
+                if (marca == 4)         //Direccion lineal extendida
+                {
+                    segmento = HexRegister(s, 9) * 65536;
+                    continue;
+                }
 
                 // The record checksum is the two's complement of the byte sum of count, both
                 // address bytes, type and data; this line sums the header part.

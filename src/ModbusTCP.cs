@@ -40,6 +40,7 @@ namespace Supervisor
                 bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
                 if (!success)
                 {
+                    conexion.Close();
                     conexion = new TcpClient();
                     return false;
                 }
@@ -47,6 +48,7 @@ namespace Supervisor
             }
             catch
             {
+                conexion.Close();
                 conexion = new TcpClient();
                 return false;
             }
@@ -56,10 +58,7 @@ namespace Supervisor
 
         public bool Desconectar()
         {
-            if (Conectado)
-            {
-                conexion.Close();
-            }
+            conexion.Close();
 
             // A TcpClient cannot reconnect after Close, so a fresh one is always created.
             conexion = new TcpClient();
@@ -198,30 +197,58 @@ namespace Supervisor
                 return respuesta;
 
             byte[] header = new byte[6];
-            // A single Read may return fewer bytes than asked; a short read here is treated as a
-            // failed exchange, not resumed.
-            int ltotal = ns.Read(header, 0, 6);
+            // A reply may arrive split across several reads; a failed check disconnects so no unread
+            // bytes are left in the stream for the next exchange.
+            int ltotal = LeerCompleto(ns, header, 6);
 
             if (ltotal != 6)
+            {
+                Desconectar();
                 return respuesta;
+            }
 
             if (Endians.ArrayRegistro(header, 0, true) != id)
+            {
+                Desconectar();
                 return respuesta;
+            }
 
             int lbytes = Endians.ArrayRegistro(header, 4, true);
 
             // The length field counts unit id onward, so at least 2 bytes (unit and function) must
             // follow.
             if ((lbytes < 2) || (lbytes > 255))
+            {
+                Desconectar();
                 return respuesta;
+            }
 
             byte[] response = new byte[lbytes];
-            ltotal = ns.Read(response, 0, lbytes);
+            ltotal = LeerCompleto(ns, response, lbytes);
 
             if (ltotal != lbytes)
+            {
+                Desconectar();
                 return respuesta;
+            }
 
             return response.ToList();
+        }
+
+        /*Lee del stream hasta completar la cantidad pedida o hasta que se cierre la conexión*/
+        private int LeerCompleto(NetworkStream ns, byte[] buffer, int cantidad)
+        {
+            int ltotal = 0;
+
+            while (ltotal < cantidad)
+            {
+                int n = ns.Read(buffer, ltotal, cantidad - ltotal);
+                if (n == 0)
+                    break;
+                ltotal += n;
+            }
+
+            return ltotal;
         }
     }
 }

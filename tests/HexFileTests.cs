@@ -35,6 +35,10 @@ namespace Supervisor
             p = hex.Paquete(0x8000);
             Assert.Equal(new UInt16[] { 0xBBAA, 0xDDCC, 0xFFFF }, p.GetRange(0, 3));
 
+            // Direccion lineal extendida 0x0001: tambien byte 0x10000
+            p = Cargar(":020000040001F9\n:04000000AABBCCDDEE\n:00000001FF").Paquete(0x8000);
+            Assert.Equal(new UInt16[] { 0xBBAA, 0xDDCC, 0xFFFF }, p.GetRange(0, 3));
+
             // UserID en bytes 130044..130047 (palabra 65022)
             p = hex.Paquete(65020);
             Assert.Equal(new UInt16[] { 0x0101, 0x0101, 0, 0, 0xFFFF }, p.GetRange(0, 5));

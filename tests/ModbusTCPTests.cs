@@ -98,5 +98,48 @@ namespace Supervisor
             Assert.Single(modbus.Read(3, 0, 1));
             Assert.True(modbus.Conectado);
         }
+
+        [Fact]
+        public void RespuestaPartidaSeCompletaYConIdentificadorAjenoSeReconecta()
+        {
+            TcpListener servidor = new TcpListener(IPAddress.Loopback, 0);
+            servidor.Start();
+            List<TcpClient> conexiones = new List<TcpClient>();
+            // Cada conexion responde en dos partes; la primera con otro identificador
+            Thread hilo = new Thread(() =>
+            {
+                try
+                {
+                    for (int c = 0; c < 2; c++)
+                    {
+                        conexiones.Add(servidor.AcceptTcpClient());
+                        NetworkStream ns = conexiones[c].GetStream();
+                        byte[] pedido = new byte[12];
+                        ns.Read(pedido, 0, 12);
+                        byte[] r = { pedido[0], (byte)(pedido[1] ^ (1 - c)), 0, 0, 0, 5, 1, 3, 2, 0x12, 0x34 };
+                        ns.Write(r, 0, 4);
+                        Thread.Sleep(100);
+                        ns.Write(r, 4, r.Length - 4);
+                    }
+                }
+                catch
+                {
+                }
+            });
+            hilo.Start();
+
+            try
+            {
+                ModbusTCP cliente = new ModbusTCP("127.0.0.1", (ushort)((IPEndPoint)servidor.LocalEndpoint).Port);
+                Assert.Empty(cliente.Read(3, 0, 1));
+                Assert.Equal(new List<UInt16> { 0x1234 }, cliente.Read(3, 0, 1));
+            }
+            finally
+            {
+                servidor.Stop();
+                hilo.Join();
+                conexiones.ForEach(t => t.Close());
+            }
+        }
     }
 }
