@@ -114,7 +114,6 @@ namespace Supervisor
 
         public bool Write(byte funcion, UInt16 inicio, List<UInt16> datos)
         {
-            List<UInt16> result = new List<ushort>();
             List<byte> comando = new List<byte>();
             comando.Add(esclavo);
             comando.Add(funcion);
@@ -159,8 +158,7 @@ namespace Supervisor
             {
                 try
                 {
-                    List<byte> r = EnvioRespuesta(mensaje);
-                    return r;
+                    return EnvioRespuesta(mensaje);
                 }
                 catch
                 {
