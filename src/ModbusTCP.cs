@@ -151,14 +151,18 @@ namespace Supervisor
         private List<byte> EnvioRespuestaR(List<byte> mensaje, int intentos = 3)
         {
             // Only exceptions cause a retry, after a disconnect; an empty reply from a failed
-            // check is returned at once without retrying.
+            // check is returned at once without retrying, also after a disconnect so no unread
+            // bytes are left in the stream for the next exchange.
             int i = 0;
 
             while (i < intentos)
             {
                 try
                 {
-                    return EnvioRespuesta(mensaje);
+                    List<byte> r = EnvioRespuesta(mensaje);
+                    if (r.Count == 0)
+                        Desconectar();
+                    return r;
                 }
                 catch
                 {
@@ -195,40 +199,27 @@ namespace Supervisor
                 return respuesta;
 
             byte[] header = new byte[6];
-            // A reply may arrive split across several reads; a failed check disconnects so no unread
-            // bytes are left in the stream for the next exchange.
+            // A reply may arrive split across several reads.
             int ltotal = LeerCompleto(ns, header, 6);
 
             if (ltotal != 6)
-            {
-                Desconectar();
                 return respuesta;
-            }
 
             if (Endians.ArrayRegistro(header, 0, true) != id)
-            {
-                Desconectar();
                 return respuesta;
-            }
 
             int lbytes = Endians.ArrayRegistro(header, 4, true);
 
             // The length field counts unit id onward, so at least 2 bytes (unit and function) must
             // follow.
             if ((lbytes < 2) || (lbytes > 255))
-            {
-                Desconectar();
                 return respuesta;
-            }
 
             byte[] response = new byte[lbytes];
             ltotal = LeerCompleto(ns, response, lbytes);
 
             if (ltotal != lbytes)
-            {
-                Desconectar();
                 return respuesta;
-            }
 
             return response.ToList();
         }
